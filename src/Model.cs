@@ -234,6 +234,14 @@ namespace DORDENEX.Casemix360.DRGGrouper
     }
 
     /// <summary>
+    /// A code test held in CountingCode.RangeElements and used by Parser.ProcCountingCodes.
+    /// </summary>
+    public interface IRangeElement
+    {
+        bool Matches(string code);
+    }
+
+    /// <summary>
     /// Matches codes in an inclusive range by comparing only characters 1 to 3 with the lower
     /// bound; the upper bound is stored as a distance from it.
     /// </summary>

@@ -517,7 +517,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
 					// count_as_reference and unknown keys keep the previous element's array. The
 					// code passes when the count equals operatorValue after some element.
 					case "count_at_least_different":
-						string adiag = stamObj.Recordid;
+						string adiag = stamObj.ADiag;
 						ccMatchCount = 0;
 						procArray = stamObj.PProc.ToArray();
 						foreach (Counter counterElementItem in countingCode.Elements)

@@ -41,7 +41,7 @@ namespace DORDENEX.Casemix360.DRGGrouper.ThreadHandler
                     // lines it already queued stay in the queues.
                     try
                     {
-                        int recordId = res.Recordid;
+                        long recordId = res.Recordid;
 
                         Grouper.SetStamData(res, codes, logic, WriteToOutputQueue, WriteToOutputCalcDiagQueue, WriteToOutputCalcProcQueue);
                     }
