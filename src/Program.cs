@@ -240,10 +240,11 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     var patientVisitsData = DataLoad.ReadPatientData("", inputFiles);
 
                     // The three writers replace any existing files and are disposed, which flushes
-                    // them, as soon as Execute returns or throws.
+                    // them, as soon as Execute returns or throws. The calc paths are set only in the
+                    // two calc modes; elsewhere nothing is written to those writers.
                     using (var outStream = File.CreateText(OutputFilepath))
-                    using (var outCalcDiagStream = File.CreateText(Utility.outcalcdiagPath))
-                    using (var outCalcProcStream = File.CreateText(Utility.outcalcprocPath))
+                    using (var outCalcDiagStream = Utility.outcalcdiagPath == null ? StreamWriter.Null : File.CreateText(Utility.outcalcdiagPath))
+                    using (var outCalcProcStream = Utility.outcalcprocPath == null ? StreamWriter.Null : File.CreateText(Utility.outcalcprocPath))
                     {
                         ThreadHandlerFactory.CreateThreadHandler().Execute(patientVisitsData, codeSet, dictDecisionNodes, outStream, outCalcDiagStream, outCalcProcStream);
                     }
