@@ -38,6 +38,11 @@ namespace DORDENEX.Casemix360.DRGGrouper
 
         static void Main(string[] args)
         {
+            // log4net takes its settings from the log4net section of Grouper.exe.config, which
+            // writes the error lines to Grouper.log in the working folder.
+            GlobalContext.Properties["WorkingFolder"] = Environment.CurrentDirectory;
+            XmlConfigurator.Configure();
+
             string Name = string.Empty;
             string Version = string.Empty;
 
