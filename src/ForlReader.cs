@@ -47,6 +47,12 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 if (currentFileKey.Equals(LastLoadedRowKey))
                 {
                     recId = LastLoadedRow.Split(',')[2];
+                    // The file's last row is handed out here, so the next call must not hand it
+                    // out again.
+                    if (stream.EndOfStream)
+                    {
+                        LastLoadedRow = "";
+                    }
                 }
             }
             if (!stream.EndOfStream && currentFileKey.Equals(LastLoadedRowKey))
