@@ -19,5 +19,14 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
         {
             Assert.Equal(expected, new MultiValueRangeElement("D100", "D125").Matches(code));
         }
+
+        [Theory]
+        [InlineData("A1", true)]
+        [InlineData(" A1", false)]
+        public void ArrayAndSingleValueRangeElementsMatchTheirTrimmedValuesExactly(string code, bool expected)
+        {
+            Assert.Equal(expected, new ArrayRangeElement(new[] { " A1", "A2 " }).Matches(code));
+            Assert.Equal(expected, new SingleValueRangeElement(" A1 ").Matches(code));
+        }
     }
 }
