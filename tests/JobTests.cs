@@ -44,6 +44,7 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
             Assert.Contains("DRG Logic Version: 2026.1", printed);
             Assert.Contains("CasemixDRG Name: Sample rates", printed);
             Assert.Contains("CasemixDRG Version: 2026.1", printed);
+            Assert.Contains("Using multithreaded threadhandler", printed);
         }
 
         [Fact]
@@ -117,10 +118,9 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
         }
 
         [Theory]
-        [InlineData("multiple", "Using multithreaded threadhandler")]
         [InlineData("single", "Using singlethreaded threadhandler")]
         [InlineData("legacy", "Using legacy threadhandler")]
-        public void EachThreadHandlerWritesTheSameLines(string handler, string name)
+        public void TheOtherThreadHandlersWriteTheSameLines(string handler, string name)
         {
             string folder = Sample.InputFolder();
             Assert.Contains(name, Sample.Run(folder, Inputs + " --thread " + handler));

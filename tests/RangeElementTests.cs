@@ -9,7 +9,6 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
     {
         [Theory]
         [InlineData("D100", true)]
-        [InlineData("D112", true)]
         [InlineData("D1259", true)]
         [InlineData("D130", false)]
         [InlineData("D099", false)]

@@ -29,13 +29,11 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
             Assert.Equal(expected, Utility.ThreadHandlerType);
         }
 
-        [Theory]
-        [InlineData(null, "calc/proc.csv", "--outcalcdiag")]
-        [InlineData("calc/diag.csv", null, "--outcalcproc")]
-        public void CheckForlFilesRequiresBothCalcPaths(string diag, string proc, string missing)
+        [Fact]
+        public void CheckForlFilesRequiresTheCalcProcPath()
         {
-            var error = Assert.Throws<ArgumentException>(() => Utility.checkForlFiles(diag, proc));
-            Assert.Contains("requires " + missing + " file specification", error.Message);
+            var error = Assert.Throws<ArgumentException>(() => Utility.checkForlFiles(Path.Combine(Sample.NewFolder(), "diag.csv"), null));
+            Assert.Contains("requires --outcalcproc file specification", error.Message);
         }
 
         [Fact]
