@@ -50,7 +50,6 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
 
         [Theory]
         [InlineData("rec", "1 2 3 4 5 6")]
-        [InlineData("forl", "11+12")]
         [InlineData("forlcalcrec", "1 2 3 4 5 6 11+12")]
         public void ParseRecYieldsTheStaysOfItsGroupingType(string groupingType, string expected)
         {

@@ -3,7 +3,6 @@
  * SetStamData): each decision key, the MDC lookup, the episode merge, the choice of the winning
  * visit and the walk with and without trace.
  */
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -25,13 +24,11 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
         }
 
         /// <summary>
-        /// Stay 7 with the fields from gender on, and its rows given as "A,DI219 B,DE110", read
-        /// and grouped once, so its MDC and derived codes are set.
+        /// Sample.Stay grouped once, so its MDC and derived codes are set.
         /// </summary>
         private Stam Grouped(string stay, string diagnoses, string procedures = "")
         {
-            Func<string, string> rows = text => string.Concat(text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(row => "7," + row + "\n"));
-            Stam stam = Sample.Read("rec", "7,,," + stay + "\n", rows(diagnoses), rows(procedures)).Single();
+            Stam stam = Sample.Stay(diagnoses, procedures, stay);
             Grouper.SetStamData(stam, codes, logic);
             return stam;
         }

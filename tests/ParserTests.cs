@@ -3,7 +3,6 @@
  * stay before its walk (variable values, counting codes and the principal diagnosis replacement),
  * against the sample logic's codes.
  */
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
@@ -13,18 +12,6 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
 {
     public class ParserTests
     {
-        /// <summary>
-        /// A stay's code lists as parseRec fills them: the first diagnosis is the principal one.
-        /// </summary>
-        private static Stam Visit(string diagnoses, string pproc = "", string tproc = "", string tdiag = "")
-        {
-            Func<string, List<string>> codes = text => text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-            Stam stam = new Stam { ADiag = codes(diagnoses)[0], BDiag = codes(diagnoses).Skip(1).ToList(), PProc = codes(pproc), TProc = codes(tproc), TDiag = codes(tdiag) };
-            stam.AllDiag = codes(diagnoses).Concat(stam.TDiag).ToList();
-            stam.AllProc = stam.PProc.Concat(stam.TProc).ToList();
-            return stam;
-        }
-
         [Theory]
         [InlineData("<sex g='M' />", "SEX M 1")]
         [InlineData("<sex g='F' />", "SEX F 2")]
@@ -55,30 +42,30 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
         }
 
         [Theory]
-        [InlineData("DI219 DJ449", "", "", "", "CC01")]
-        [InlineData("DI219 DI251", "", "", "", "")]
-        [InlineData("DZ000", "KFNC00 KFND00", "", "", "PP02")]
-        [InlineData("DZ000", "KFNC00", "", "", "")]
-        [InlineData("DZ000", "", "KFNE00", "DZ951", "TL01")]
-        [InlineData("DZ000", "", "KFNE00", "", "")]
-        [InlineData("DE100", "KFNA00", "", "", "CR01")]
-        [InlineData("DE100", "KFNA00 KFNA00 KFNA00", "", "", "")]
-        public void ProcCountingCodesPassesTheCodesWhoseCountHolds(string diagnoses, string pproc, string tproc, string tdiag, string expected)
+        [InlineData("A,DI219 B,DJ449", "", "CC01")]
+        [InlineData("A,DI219 B,DI251", "", "")]
+        [InlineData("A,DZ000", "P,KFNC00 P,KFND00", "PP02")]
+        [InlineData("A,DZ000", "P,KFNC00", "")]
+        [InlineData("A,DZ000 T,DZ951", "T,KFNE00", "TL01")]
+        [InlineData("A,DZ000", "T,KFNE00", "")]
+        [InlineData("A,DE100", "P,KFNA00", "CR01")]
+        [InlineData("A,DE100", "P,KFNA00 P,KFNA00 P,KFNA00", "")]
+        public void ProcCountingCodesPassesTheCodesWhoseCountHolds(string diagnoses, string procedures, string expected)
         {
-            Stam record = Visit(diagnoses, pproc, tproc, tdiag);
+            Stam record = Sample.Stay(diagnoses, procedures);
             Codes codes = Sample.Codes();
             Parser.ProcCountingCodes(record, codes.CCList, codes.DGPropReversed);
             Assert.Equal(expected, string.Join(" ", record.CountingCodeVarVals));
         }
 
         [Theory]
-        [InlineData("DR074", "DZ035", "DI219")]
-        [InlineData("DR074", "", "DR074")]
-        [InlineData("DI219", "DZ035", "DI219")]
-        public void ProcReplaceDiagReplacesThePrincipalDiagnosisThroughAnAdditionalOne(string adiag, string tdiag, string expected)
+        [InlineData("A,DR074 T,DZ035", "DI219")]
+        [InlineData("A,DR074", "DR074")]
+        [InlineData("A,DI219 T,DZ035", "DI219")]
+        public void ProcReplaceDiagReplacesThePrincipalDiagnosisThroughAnAdditionalOne(string diagnoses, string expected)
         {
             Codes codes = Sample.Codes();
-            Stam record = Visit(adiag, tdiag: tdiag);
+            Stam record = Sample.Stay(diagnoses);
             Parser.procReplaceDiag(record, codes.ReplaceDiags, codes.ReplaceDiagsParent);
             Assert.Equal(expected, record.ADiag);
         }

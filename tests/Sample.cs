@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Xml;
 
 namespace DORDENEX.Casemix360.DRGGrouper.Tests
@@ -101,6 +102,16 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
             XmlDocument diagram = new XmlDocument();
             diagram.Load(Utility.GetPathFromAssembly("diagram.xml"));
             return Parser.extractDecisionTree(diagram, Parser.extractDiagram(diagram), codes);
+        }
+
+        /// <summary>
+        /// Stay 7 (fields from gender on) with its rows given as "A,DI219 B,DE110", read as a rec
+        /// run reads it.
+        /// </summary>
+        public static Stam Stay(string diagnoses, string procedures = "", string stay = "1,70,4,1,5,,1,1")
+        {
+            Func<string, string> rows = text => string.Concat(text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(row => "7," + row + "\n"));
+            return Read("rec", "7,,," + stay + "\n", rows(diagnoses), rows(procedures))[0];
         }
 
         /// <summary>
