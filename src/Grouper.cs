@@ -785,9 +785,11 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     case "DGCAT":
                         Dictionary<string, HashSet<string>> dgCat = Drgcodes.DGCat;
                         // The category code needs at least three characters or Substring throws,
-                        // which StepThroughRules catches. For "12M" and "13M" categories, a
-                        // matching 98M category is also checked: "12M" is rewritten when gender is
-                        // "1", and "13M" when gender is "2".
+                        // which StepThroughRules logs and passes on. For "12M" and "13M"
+                        // categories, a matching 98M category is also checked: "12M" is rewritten
+                        // when gender is "1", and "13M" when gender is "2". The sets are read into
+                        // locals, so the shared tree node keeps its own values for the next visit.
+                        HashSet<string> genderCat = baseData.value;
                         if (code.Substring(0, 3) == "12M" || code.Substring(0, 3) == "13M")
                         {
                             // Gender specific categories are stored under 98M
@@ -802,24 +804,21 @@ namespace DORDENEX.Casemix360.DRGGrouper
                             }
                             if (dgCat.ContainsKey(genderCode))
                             {
-                                // baseData and value refer to the same Decision object, so this
-                                // set is overwritten by the assignment further down. That is why
-                                // inGenderCat must be computed before that assignment.
-                                baseData.value = dgCat[genderCode];
+                                genderCat = dgCat[genderCode];
                             }
                         }
                         // Checks the principal diagnosis against the set held at this point. That
                         // set is the gender-resolved category if one was found, otherwise the
                         // node's own values.
-                        bool inGenderCat = baseData.value.Contains(record.ADiag);
+                        bool inGenderCat = genderCat.Contains(record.ADiag);
+                        HashSet<string> cat = value.value;
                         if (dgCat.ContainsKey(code) && dgCat[code] != null)
                         {
-                            // Replaces the node's values with the category's diagnosis set when
-                            // the category exists. Otherwise the values already on the node are
-                            // used.
-                            value.value = dgCat[code];
+                            // The category's diagnosis set is used when the category exists.
+                            // Otherwise the values on the node are used.
+                            cat = dgCat[code];
                         }
-                        bool inCat = value.value.Contains(record.ADiag);
+                        bool inCat = cat.Contains(record.ADiag);
                         // The diagnosis matches if either check found it, and XOR with not inverts
                         // the result. For example, not true with a match gives false.
                         return not ^ (inGenderCat | inCat);

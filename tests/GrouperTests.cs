@@ -88,6 +88,16 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
             Assert.Equal(expected, Grouper.decisiontree(Parser.extractDecision(doc.DocumentElement, codes), Grouped(stay, diagnoses, procedures), codes, "1"));
         }
 
+        [Fact]
+        public void DecisiontreeLeavesTheNodesOwnCategoryForTheNextStay()
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<dcat g='12MA01' />");
+            Dictionary<string, Decision> node = Parser.extractDecision(doc.DocumentElement, codes);
+            Assert.True(Grouper.decisiontree(node, Grouped("1,70,4,1,5,,1,1", "A,DN40"), codes, "1"));
+            Assert.False(Grouper.decisiontree(node, Grouped("2,70,4,1,5,,1,1", "A,DN40"), codes, "1"));
+        }
+
         [Theory]
         [InlineData("1", "A,DI219", 5)]
         [InlineData("1", "A,DN40", 12)]
