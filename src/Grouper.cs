@@ -607,8 +607,8 @@ namespace DORDENEX.Casemix360.DRGGrouper
         public static DiagramMap StepThroughRules(Dictionary<string, DecisionNode> rules, DecisionNode logic, Stam record, Codes codes)
         {
            
-            // drg starts as the start node's yes-leaf. It is returned unchanged if the walk throws
-            // before any leaf is reached.
+            // drg starts as the start node's yes-leaf. A walk that throws returns no DRG: the
+            // exception is logged and passed on to the caller.
             DiagramMap drg = logic.Leafnode;
             // In trace mode the walk is repeated while a path string is built, and that path is
             // appended to the trace file even if the walk fails part way.
@@ -667,13 +667,17 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 catch (Exception ex)
                 {
                     // Only the exception message is logged, to a file named with the current long
-                    // date under the error-log lock. The path built so far is still written next,
-                    // so the trace shows the nodes reached before the failure.
+                    // date under the error-log lock. The path built so far is still written in
+                    // finally, so the trace shows the nodes reached before the failure.
                     WriteToFile(ex.Message, "ErrorLog_" + DateTime.Now.ToLongDateString() + ".txt");
+                    throw;
                 }
-                // Appends the path under the trace lock; the file location comes from
-                // Utility.traceFilepath.
-                writePathTraceFile(path, Utility.traceFilepath);
+                finally
+                {
+                    // Appends the path under the trace lock; the file location comes from
+                    // Utility.traceFilepath.
+                    writePathTraceFile(path, Utility.traceFilepath);
+                }
                 return drg;
             }
             // The same walk without tracing. Each node's condition picks the next node id or the
@@ -711,9 +715,9 @@ namespace DORDENEX.Casemix360.DRGGrouper
             }
             catch (Exception ex)
             {
-                // On failure the result is whatever drg held when the exception happened: the
-                // starting leaf or the last leaf assigned.
+                // A failed walk has no result, so the exception goes on to the caller.
                 WriteToFile(ex.Message, "ErrorLog_" + DateTime.Now.ToLongDateString() + ".txt");
+                throw;
             }
             return drg;
         }
@@ -1352,7 +1356,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 using (StreamWriter file = new StreamWriter(path, true))
                 {
 
-                    file.WriteLineAsync(text);
+                    file.WriteLine(text);
                     file.Close();
                 }
             }

@@ -149,9 +149,13 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
         [Fact]
         public void AnErrorIsLoggedAndTheOtherStaysAreGrouped()
         {
-            string folder = Sample.InputFolder(Sample.Stays.Replace("3,,,1,40,", "3,,,1,x,"));
+            // Stay 3 has a bad age; stay 9's walk fails on its empty duration and gives no line.
+            string folder = Sample.InputFolder(Sample.Stays.Replace("3,,,1,40,", "3,,,1,x,").Replace(",1,5001", "9,,,1,50,,2,3,,1,1\n,1,5001"));
+            File.WriteAllText(Path.Combine(folder, "diag.csv"), Sample.Diagnoses.Replace("11,A,", "9,A,DG450\n11,A,"));
             Sample.Run(folder, Inputs);
-            Assert.Contains("ERROR DORDENEX.Casemix360.DRGGrouper.Stam - Error in Stam data load for Recordid=3", File.ReadAllText(Path.Combine(folder, "Grouper.log")));
+            string log = File.ReadAllText(Path.Combine(folder, "Grouper.log"));
+            Assert.Contains("ERROR DORDENEX.Casemix360.DRGGrouper.Stam - Error in Stam data load for Recordid=3", log);
+            Assert.Contains("Error in DRG grouping", log);
             Assert.Equal(Sample.RecLines, Sample.Lines(Path.Combine(folder, "out/out.csv")));
         }
     }

@@ -11,7 +11,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using log4net;
 
 namespace DORDENEX.Casemix360.DRGGrouper.ThreadHandler
 {
@@ -20,6 +22,8 @@ namespace DORDENEX.Casemix360.DRGGrouper.ThreadHandler
     /// </summary>
     public class MultipleThreadHandler : IThreadHandler
     {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
         // https://msdn.microsoft.com/en-us/library/ms173179.aspx?f=255&MSPPError=-2147217396
         // Object used for requesting locks
         private object inputLockObject = new object();
@@ -301,60 +305,69 @@ namespace DORDENEX.Casemix360.DRGGrouper.ThreadHandler
                     // The three callbacks may run several times per record on this worker thread;
                     // each takes only its own channel's lock, so one busy channel does not block
                     // the others.
-                    Grouper.SetStamData(stam, codes, logic, (output) =>
+                    // A failing record is only logged and the worker goes on with the next one,
+                    // as in the legacy handler; any lines it already handed on stay.
+                    try
                     {
-                        //Add this data to the activeOutput
-                        // Enter a critical section where we append the data to the output buffer
-                        Monitor.Enter(this.outputLockObject);
-                        try
+                        Grouper.SetStamData(stam, codes, logic, (output) =>
                         {
-                            // Pulse wakes the single writer thread that may be waiting on this
-                            // lock.
-                            this.activeOutput.Add(output);
+                            //Add this data to the activeOutput
+                            // Enter a critical section where we append the data to the output buffer
+                            Monitor.Enter(this.outputLockObject);
+                            try
+                            {
+                                // Pulse wakes the single writer thread that may be waiting on this
+                                // lock.
+                                this.activeOutput.Add(output);
 
-                            // We've just added some output, so we are sure that activeOutput.Count > 0 after the monitor is released.
-                            Monitor.Pulse(this.outputLockObject);
-                        }
-                        finally
+                                // We've just added some output, so we are sure that activeOutput.Count > 0 after the monitor is released.
+                                Monitor.Pulse(this.outputLockObject);
+                            }
+                            finally
+                            {
+                                // Release the lock, so the waiting thread can start to empty the buffer
+                                Monitor.Exit(this.outputLockObject);
+                            }
+                        }, (outputCalcDiag) =>
                         {
-                            // Release the lock, so the waiting thread can start to empty the buffer
-                            Monitor.Exit(this.outputLockObject);
-                        }
-                    }, (outputCalcDiag) =>
+                            //Add this data to the activeOutput
+                            // Enter a critical section where we append the data to the output buffer
+                            Monitor.Enter(this.outputCalcDiagLockObject);
+                            try
+                            {
+                                this.activeOutputCalcDiag.Add(outputCalcDiag);
+
+                                // We've just added some output, so we are sure that activeOutputCalcDiag.Count > 0 after the monitor is released.
+                                Monitor.Pulse(this.outputCalcDiagLockObject);
+                            }
+                            finally
+                            {
+                                // Release the lock, so the waiting thread can start to empty the buffer
+                                Monitor.Exit(this.outputCalcDiagLockObject);
+                            }
+                        }, (outputCalcProc) =>
+                        {
+                            //Add this data to the activeOutput
+                            // Enter a critical section where we append the data to the output buffer
+                            Monitor.Enter(this.outputCalcProcLockObject);
+                            try
+                            {
+                                this.activeOutputCalcProc.Add(outputCalcProc);
+
+                                // We've just added some output, so we are sure that activeOutputCalcProc.Count > 0 after the monitor is released.
+                                Monitor.Pulse(this.outputCalcProcLockObject);
+                            }
+                            finally
+                            {
+                                // Release the lock, so the waiting thread can start to empty the buffer
+                                Monitor.Exit(this.outputCalcProcLockObject);
+                            }
+                        });
+                    }
+                    catch (Exception ex)
                     {
-                        //Add this data to the activeOutput
-                        // Enter a critical section where we append the data to the output buffer
-                        Monitor.Enter(this.outputCalcDiagLockObject);
-                        try
-                        {
-                            this.activeOutputCalcDiag.Add(outputCalcDiag);
-
-                            // We've just added some output, so we are sure that activeOutputCalcDiag.Count > 0 after the monitor is released.
-                            Monitor.Pulse(this.outputCalcDiagLockObject);
-                        }
-                        finally
-                        {
-                            // Release the lock, so the waiting thread can start to empty the buffer
-                            Monitor.Exit(this.outputCalcDiagLockObject);
-                        }
-                    }, (outputCalcProc) =>
-                    {
-                        //Add this data to the activeOutput
-                        // Enter a critical section where we append the data to the output buffer
-                        Monitor.Enter(this.outputCalcProcLockObject);
-                        try
-                        {
-                            this.activeOutputCalcProc.Add(outputCalcProc);
-
-                            // We've just added some output, so we are sure that activeOutputCalcProc.Count > 0 after the monitor is released.
-                            Monitor.Pulse(this.outputCalcProcLockObject);
-                        }
-                        finally
-                        {
-                            // Release the lock, so the waiting thread can start to empty the buffer
-                            Monitor.Exit(this.outputCalcProcLockObject);
-                        }
-                    });
+                        log.Error("Error in DRG grouping", ex);
+                    }
                 }
 
             }
