@@ -113,12 +113,12 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 inputFiles.Add(forlFilepath);
             }
 
-            // The output directory is created when missing; the file itself is only created when
-            // processing starts.
+            // The output directory is created when missing (a bare file name is in the working
+            // folder); the file itself is only created when processing starts.
             if (!string.IsNullOrEmpty(forloutFilepath))
             {
                 string path = Path.GetDirectoryName(forloutFilepath);
-                if (!Directory.Exists(path))
+                if (path != "" && !Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
                 }
@@ -128,7 +128,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
             if (!string.IsNullOrEmpty(traceFilepath))
             {
                 var tracepath = Path.GetDirectoryName(traceFilepath);
-                if (!Directory.Exists(tracepath))
+                if (tracepath != "" && !Directory.Exists(tracepath))
                 {
                     Directory.CreateDirectory(tracepath);
                 }

@@ -107,7 +107,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
         if (!string.IsNullOrEmpty(outcalcdiagPath))
             {
                 var dir = Path.GetDirectoryName(outcalcdiagPath);
-                if (!Directory.Exists(dir))
+                if (dir != "" && !Directory.Exists(dir))
                 {
                     Directory.CreateDirectory(dir);
                 }
@@ -121,7 +121,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
     if (!string.IsNullOrEmpty(outcalcprocPath))
             {
                 var dir = Path.GetDirectoryName(outcalcprocPath);
-                if (!Directory.Exists(dir))
+                if (dir != "" && !Directory.Exists(dir))
                 {
                     Directory.CreateDirectory(dir);
                 }

@@ -45,6 +45,10 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
             Assert.Contains("CasemixDRG Name: Sample rates", printed);
             Assert.Contains("CasemixDRG Version: 2026.1", printed);
             Assert.Contains("Using multithreaded threadhandler", printed);
+
+            // A bare file name is written in the working folder.
+            Sample.Run(folder, Inputs.Replace("out/out.csv", "out.csv"));
+            Assert.Equal(Sample.RecLines, Sample.Lines(Path.Combine(folder, "out.csv")));
         }
 
         [Fact]
@@ -76,7 +80,7 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
         public void ForlCalcRecWritesTheStaysAndEachVisitWithItsRecordIdTwice()
         {
             string folder = Sample.InputFolder();
-            Sample.Run(folder, Inputs + " --ForlCalcRec --outcalcdiag calc/diag.csv --outcalcproc calc/proc.csv");
+            Sample.Run(folder, Inputs + " --ForlCalcRec --outcalcdiag calcdiag.csv --outcalcproc calcproc.csv");
             var expected = Sample.RecLines.Concat(new[] { "11,11,1,5001,05MA05,05,0,11.0000,,0", "12,12,1,5001,05MA02,05,0,6.0000,,1" }).OrderBy(line => line, StringComparer.Ordinal);
             Assert.Equal(expected, Sample.Lines(Path.Combine(folder, "out/out.csv")));
         }
@@ -102,9 +106,8 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
         public void TraceWritesEachWalkToANewFile()
         {
             string folder = Sample.InputFolder();
-            Directory.CreateDirectory(Path.Combine(folder, "trace"));
-            File.WriteAllText(Path.Combine(folder, "trace/trace.txt"), "an old trace\n");
-            Sample.Run(folder, Inputs + " --trace trace/trace.txt");
+            File.WriteAllText(Path.Combine(folder, "trace.txt"), "an old trace\n");
+            Sample.Run(folder, Inputs + " --trace trace.txt");
             var expected = new[]
             {
                 "|RecId: 1 Node:1016606,ICD:-,F:|Node:1002,MDC:05,T:|Node:1003,OR:1,F:|Node:1010,DGCAT:05MA01,T:|Node:1011,DGPROP:CC01,T:|",
@@ -114,7 +117,7 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
                 "|RecId: 5 Node:1016606,ICD:-,F:|Node:1002,MDC:05,T:|Node:1003,OR:1,F:|Node:1010,DGCAT:05MA01,T:|Node:1011,DGPROP:CC01,F:|Node:1012,AGELIM:18,F:|Node:1013,DISCDISP:R,F:|",
                 "|RecId: 6 Node:1016606,ICD:-,T:|",
             };
-            Assert.Equal(expected, Sample.Lines(Path.Combine(folder, "trace/trace.txt")));
+            Assert.Equal(expected, Sample.Lines(Path.Combine(folder, "trace.txt")));
         }
 
         [Theory]
