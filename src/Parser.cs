@@ -396,8 +396,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
 		}
 		/// <summary>
 		/// Evaluates each counting code against the record and collects the passing keys into one
-		/// set. Processing returns at the first code whose Operator is null, so no later code is
-		/// evaluated.
+		/// set. A code whose Operator is null is skipped.
 		/// </summary>
 		public static void ProcCountingCodes(Stam stamObj, Dictionary<string, CountingCode> ccList, ILookup<string, string> dgPropReversed)
 		{
@@ -627,7 +626,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
 				}
 				else
 				{
-					return;
+					continue;
 				}
 			}
 		}
@@ -635,9 +634,10 @@ namespace DORDENEX.Casemix360.DRGGrouper
 		/// <summary>
 		/// For each parent string found inside ADiag, and only if some rule's adiag equals ADiag
 		/// exactly, walks the TDiag codes in sorted order. ADiag is then set to the rdiag of the
-		/// first rule in list order whose tdiag equals the first matching code. Later parents are
-		/// tested against the replaced ADiag. Any exception is logged with the Base64-encoded
-		/// record id and swallowed, so ADiag keeps whatever value it had at that point.
+		/// first rule in list order with that adiag whose tdiag equals the first matching code.
+		/// Later parents are tested against the replaced ADiag. Any exception is logged with the
+		/// Base64-encoded record id and swallowed, so ADiag keeps whatever value it had at that
+		/// point.
 		/// </summary>
 		public static void procReplaceDiag(Stam record, List<ReplaceDiag> rplDiags, List<string> parent)
 		{
@@ -658,7 +658,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
 							var count = orderedTillList.Count;
 							for (int i = 0; i < orderedTillList.Count; i++)
 							{
-								ReplaceDiag rplDiagElem = rplDiags.FirstOrDefault(rpl => rpl.tdiag == orderedTillList[i]);
+								ReplaceDiag rplDiagElem = rplDiags.FirstOrDefault(rpl => rpl.adiag == record.ADiag && rpl.tdiag == orderedTillList[i]);
 								if (rplDiagElem != null)
 								{
 									record.ADiag = rplDiagElem.rdiag;

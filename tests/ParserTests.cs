@@ -54,7 +54,13 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
         {
             Stam record = Sample.Stay(diagnoses, procedures);
             Codes codes = Sample.Codes();
-            Parser.ProcCountingCodes(record, codes.CCList, codes.DGPropReversed);
+            // A code without an operator comes first and is skipped.
+            var ccList = new Dictionary<string, CountingCode> { { "NO01", new CountingCode() } };
+            foreach (var pair in codes.CCList)
+            {
+                ccList.Add(pair.Key, pair.Value);
+            }
+            Parser.ProcCountingCodes(record, ccList, codes.DGPropReversed);
             Assert.Equal(expected, string.Join(" ", record.CountingCodeVarVals));
         }
 
@@ -65,6 +71,8 @@ namespace DORDENEX.Casemix360.DRGGrouper.Tests
         public void ProcReplaceDiagReplacesThePrincipalDiagnosisThroughAnAdditionalOne(string diagnoses, string expected)
         {
             Codes codes = Sample.Codes();
+            // A rule of another principal diagnosis with the same additional one comes first.
+            codes.ReplaceDiags.Insert(0, new ReplaceDiag { adiag = "DR075", tdiag = "DZ035", rdiag = "DX999" });
             Stam record = Sample.Stay(diagnoses);
             Parser.procReplaceDiag(record, codes.ReplaceDiags, codes.ReplaceDiagsParent);
             Assert.Equal(expected, record.ADiag);
