@@ -102,6 +102,10 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 forlReader = new ForlReader(forlIn);
             }
 
+            // The readers are disposed when the enumeration ends, is stopped or throws.
+            using (diagIn)
+            using (procIn)
+            using (forlIn)
             using (StreamReader stamIn = new StreamReader(stamFile))
             {
                 string line;

@@ -43,7 +43,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
             {
                 LastLoadedRow = stream.ReadLine();
                 string[] forlData = LastLoadedRow.Split(',');
-                LastLoadedRowKey = forlData[0] + "_" + forlData[1];
+                LastLoadedRowKey = forlData.Length != 3 ? "" : forlData[0] + "_" + forlData[1];
                 if (currentFileKey.Equals(LastLoadedRowKey))
                 {
                     recId = LastLoadedRow.Split(',')[2];
