@@ -60,12 +60,6 @@ namespace DORDENEX.Casemix360.DRGGrouper
         /// <returns> visit with DRG result and proc counting codes </returns>
         public static void SetStamData(Stam stm, Codes codes, Dictionary<string, DecisionNode> logic, Action<string> outputAction, Action<string> outputCalcDiag, Action<string> outputCalcProc)
         {
-            // stmNew starts as the same reference as stm, and SetMDC returns the object it was
-            // given. Every write through stmNew therefore changes stm itself, which is why the
-            // grouping call below can read stm.
-            Stam stmNew = stm;
-
-
             // The episode merge must run before SetMDC and grouping, because both read the merged
             // diagnosis and procedure lists that setForlData builds on the main visit and on every
             // sibling.
@@ -89,7 +83,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 
 
                 // Find diagnosis with an MDC to initiate the grouping process
-                stmNew = SetMDC(stm, codes, logic);
+                SetMDC(stm, codes, logic);
 
                 // Iterate through siblings to find the diagnosis with an MDC
                 for (int i = 0; i < stm.Siblings.Count; i++)
@@ -108,13 +102,13 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     // SetMDC mutates the sibling and returns that same instance, so this
                     // assignment writes the sibling back into its own slot of the shared Siblings
                     // list.
-                    stmNew.Siblings[i] = SetMDC(stm.Siblings[i], codes, logic);
+                    stm.Siblings[i] = SetMDC(stm.Siblings[i], codes, logic);
                 }                
             }
             else
             {
                 // Find diagnosis with an MDC
-                stmNew = SetMDC(stm, codes, logic);
+                SetMDC(stm, codes, logic);
             }
 
             // Perform Grouping for STAM and FORL
@@ -131,10 +125,8 @@ namespace DORDENEX.Casemix360.DRGGrouper
         /// <returns> visit with DRG result and proc counting codes </returns>
         public static List<DiagramMapRate> SetStamData(Stam stm, Codes codes, Dictionary<string, DecisionNode> logic)
         {
-            // Same preparation as the writing overload, but nothing is written out. stmNew again
-            // aliases stm, so all changes land on the caller's object.
-            Stam stmNew = stm;
-           
+            // Same preparation as the writing overload, but nothing is written out; all changes
+            // land on the caller's object.
 
             // The calculation-mode code output is left out here. The merge, the MDC lookup and the
             // code expansion run in the same order as in the writing overload.
@@ -144,20 +136,20 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 setForlData(stm);
 
                 // Find diagnosis with an MDC to initiate the grouping process
-                stmNew = SetMDC(stm, codes, logic);
+                SetMDC(stm, codes, logic);
 
                 // Iterate through siblings to find the diagnosis with an MDC
                 for (int i = 0; i < stm.Siblings.Count; i++)
                 {
                     // The sibling is updated in place, and the same instance is stored back into
                     // its own index.
-                    stmNew.Siblings[i] = SetMDC(stm.Siblings[i], codes, logic);
+                    stm.Siblings[i] = SetMDC(stm.Siblings[i], codes, logic);
                 }
             }
             else
             {
                 // Find diagnosis with an MDC
-                stmNew = SetMDC(stm, codes, logic);
+                SetMDC(stm, codes, logic);
             }
 
             // Perform Grouping for STAM and FORL
@@ -186,7 +178,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 // 1) Get MDC
                 // Get ADiag MDC
                 stm.MDC = -1;
-                int mdc = -1; ;
+                int mdc = -1;
                 // With an empty principal diagnosis the MDC stays -1. The MDC decision and the
                 // output formatting both treat -1 as "no MDC": the decision fails and the output
                 // field is left empty.
@@ -202,14 +194,14 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     // FirstOrDefault returns a default pair whose Key is null, which the next
                     // check catches.
                     var codekey = codes.DGCat.FirstOrDefault(x => x.Value.Contains(adiag));
-                    string mdctemp = codekey.Key;
-                    if (mdctemp != null)
+                    string categoryKey = codekey.Key;
+                    if (categoryKey != null)
                     {
                         // The first two characters of the category key are read as the MDC; for
                         // example, a key starting "12M" gives 12. If they are not digits, TryParse
                         // sets mdc to 0 rather than -1. A key shorter than two characters makes
                         // Substring throw, which goes to the catch.
-                        int.TryParse(mdctemp.ToString().Substring(0, 2), out mdc);
+                        int.TryParse(categoryKey.Substring(0, 2), out mdc);
                         // Category 98 holds diagnoses whose MDC depends on the patient, as the
                         // DGCAT branch below also assumes. Gender "1" resolves it to 12 and gender
                         // "2" to 13; any other gender value leaves 98.
@@ -243,8 +235,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 for (int i = 0; i < stm.PProc.Count; i++)
                 {
                     string pproc = stm.PProc[i];
-                    IEnumerable<string> temp = codes.ProcPropReversed[pproc];
-                    varcodes.AddRange(temp);
+                    varcodes.AddRange(codes.ProcPropReversed[pproc]);
                 }
 
                 //CCvariable extranding goes here
@@ -253,8 +244,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     // CountingCodeVarVals is filled by ProcCountingCodes in step 2, so that step
                     // must run before this loop. Its codes are expanded through the same lookup as
                     // the principal procedures.
-                    IEnumerable<string> temp = codes.ProcPropReversed[proc];
-                    varcodes.AddRange(temp);
+                    varcodes.AddRange(codes.ProcPropReversed[proc]);
                 }
 
                 //4) Create Var of Types
@@ -371,7 +361,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     // with the full set of principal and other procedures.
                     stm.Siblings[i].TProc = trtProc;
                     //merge all proc for each visit
-                    stm.Siblings[i].AllProc = stm.Siblings[i].PProc.Concat(stm.Siblings[i].TProc).ToList(); ;
+                    stm.Siblings[i].AllProc = stm.Siblings[i].PProc.Concat(stm.Siblings[i].TProc).ToList();
                 }
                 else
                 {
@@ -393,7 +383,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     stm.Siblings[i].PProc = concatProc;
                     stm.Siblings[i].TProc = trtProc;
                     //merge all proc for each visit
-                    stm.Siblings[i].AllProc = stm.Siblings[i].PProc.Concat(stm.Siblings[i].TProc).ToList(); ;
+                    stm.Siblings[i].AllProc = stm.Siblings[i].PProc.Concat(stm.Siblings[i].TProc).ToList();
                 }
             }
             //set data for main visit in the end
@@ -439,17 +429,17 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 //FORL Type visits
                 //rules[name:"1016606"] indicates the start node of the decision tree
                 DiagramMap drg = StepThroughRules(rules, rules["1016606"], record, codes);
-                DiagramMapRate metriData1 = new DiagramMapRate();
-                metriData1.diargmMap = drg;
-                metriData1.visit = record;
-                diamapRateList.Add(metriData1);
+                DiagramMapRate mainRate = new DiagramMapRate();
+                mainRate.diargmMap = drg;
+                mainRate.visit = record;
+                diamapRateList.Add(mainRate);
                 for (int i = 0; i < record.Siblings.Count; i++)
                 {
                     drg = StepThroughRules(rules, rules["1016606"], record.Siblings[i], codes);
-                    DiagramMapRate metriData = new DiagramMapRate();
-                    metriData.diargmMap = drg;
-                    metriData.visit = record.Siblings[i];
-                    diamapRateList.Add(metriData);
+                    DiagramMapRate siblingRate = new DiagramMapRate();
+                    siblingRate.diargmMap = drg;
+                    siblingRate.visit = record.Siblings[i];
+                    diamapRateList.Add(siblingRate);
                 }
                 // The highest rate is found by converting StandardRate to Int64 and sorting
                 // ascending. OrderBy is stable, so on a tie the last equal entry in list order
@@ -564,17 +554,17 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 //FORL Type visits
                 //rules[name:"1016606"] indicates the start node of the decision tree
                 DiagramMap drg = StepThroughRules(rules, rules["1016606"], record, codes);
-                DiagramMapRate metriData1 = new DiagramMapRate();
-                metriData1.diargmMap = drg;
-                metriData1.visit = record;
-                diamapRateList.Add(metriData1);
+                DiagramMapRate mainRate = new DiagramMapRate();
+                mainRate.diargmMap = drg;
+                mainRate.visit = record;
+                diamapRateList.Add(mainRate);
                 for (int i = 0; i < record.Siblings.Count; i++)
                 {
                     drg = StepThroughRules(rules, rules["1016606"], record.Siblings[i], codes);
-                    DiagramMapRate metriData = new DiagramMapRate();
-                    metriData.diargmMap = drg;
-                    metriData.visit = record.Siblings[i];
-                    diamapRateList.Add(metriData);
+                    DiagramMapRate siblingRate = new DiagramMapRate();
+                    siblingRate.diargmMap = drg;
+                    siblingRate.visit = record.Siblings[i];
+                    diamapRateList.Add(siblingRate);
                 }
                 
             }
@@ -583,10 +573,10 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 //rules[name:"1016606"] indicates the start node of the decision tree
                 DiagramMap drg = StepThroughRules(rules, rules["1016606"], record, codes);
 
-                DiagramMapRate metriData = new DiagramMapRate();
-                metriData.diargmMap = drg;
-                metriData.visit = record;
-                diamapRateList.Add(metriData);
+                DiagramMapRate stayRate = new DiagramMapRate();
+                stayRate.diargmMap = drg;
+                stayRate.visit = record;
+                diamapRateList.Add(stayRate);
               }
 
             // For a single visit the list holds exactly one entry. For a linked episode it holds
@@ -624,17 +614,16 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     // the same and the same node is evaluated again.
                     while (true)
                     {
-                        string nodeId = "";
+                        string nodeId = logic.Id;
                         string yNode = logic.ynode;
                         string nNode = logic.nnode;
-                        nodeId = logic.Id;
 
                         // Add Node and Decision code
                         path += "Node:" + nodeId + "," + logic.Dec.First().Key + ":" + logic.Dec.First().Value.code;
                         // Each node adds "Node:id,key:code" and then ",T:|" or ",F:|". Only the
                         // first decision key is recorded. For example, a two-step walk yields
                         // "|RecId: 7 Node:10,MDC:5,T:|Node:11,SEX:1,F:|".
-                        if (decisiontree(logic.Dec, record, codes, nodeId) == true)
+                        if (decisiontree(logic.Dec, record, codes, nodeId))
                         {
                             path += ",T:|";
                             //if ynode is a leaf, then we are done
@@ -686,11 +675,10 @@ namespace DORDENEX.Casemix360.DRGGrouper
             {
                 while (true)
                 {
-                    string nodeId = "";
+                    string nodeId = logic.Id;
                     string yNode = logic.ynode;
                     string nNode = logic.nnode;
-                    nodeId = logic.Id;
-                    if (decisiontree(logic.Dec, record, codes, nodeId) == true)
+                    if (decisiontree(logic.Dec, record, codes, nodeId))
                     {
                         if (rules.ContainsKey(yNode))
                             logic = rules[yNode];
@@ -771,7 +759,6 @@ namespace DORDENEX.Casemix360.DRGGrouper
             foreach (string key in dec.Keys)
             {
                 Decision value = dec[key];
-                Decision baseData = dec[key];
 
                 // A leading "-" marks a negated condition for every key except ICD, which handles
                 // "-" itself. For example, "-X1" becomes code "X1" with not set to true. Only
@@ -793,7 +780,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                         // categories, a matching 98M category is also checked: "12M" is rewritten
                         // when gender is "1", and "13M" when gender is "2". The sets are read into
                         // locals, so the shared tree node keeps its own values for the next visit.
-                        HashSet<string> genderCat = baseData.value;
+                        HashSet<string> genderCat = value.value;
                         if (code.Substring(0, 3) == "12M" || code.Substring(0, 3) == "13M")
                         {
                             // Gender specific categories are stored under 98M
@@ -843,19 +830,12 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     // and the secondary diagnoses. The condition passes if any of them is in the
                     // node's values.
                     case "OR":
-                        bool isOr = false;
-
-                        List<string> temp1 = new List<string>();
-                        temp1.AddRange(record.PProc.ToList());
-                        List<string> temp5 = new List<string>();
-                        temp5.Add(record.ADiag);
-                        temp5.AddRange(record.BDiag);
-
                         List<string> ncodes = new List<string>();
-                        ncodes.AddRange(temp1);
-                        ncodes.AddRange(temp5);
+                        ncodes.AddRange(record.PProc);
+                        ncodes.Add(record.ADiag);
+                        ncodes.AddRange(record.BDiag);
 
-                        isOr = containsCodesDecision(value, ncodes);
+                        bool isOr = containsCodesDecision(value, ncodes);
 
                         // A code of "0" inverts the OR result. Any other code keeps it as it is.
                         if (code == "0")
@@ -912,15 +892,15 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     // example, "18" passes age 20, and "-17" passes ages up to 17.
                     case "AGELIM":
                         //Defined min age limit (0/1)
-                        int val1 = 0;
+                        int ageLimit = 0;
                         // A non-numeric value parses to 0, which every age of 0 or more passes. An
                         // empty value set makes the index throw.
-                        int.TryParse(value.value.ToArray()[0], out val1);
+                        int.TryParse(value.value.ToArray()[0], out ageLimit);
 
                         //currently only 1 element exist
-                        if (val1 >= 0)
+                        if (ageLimit >= 0)
                         {
-                            if (record.Age >= Math.Abs(val1))
+                            if (record.Age >= Math.Abs(ageLimit))
                             {
                                 return true;
                             }
@@ -931,7 +911,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                         }
                         else
                         {
-                            if (record.Age <= Math.Abs(val1))
+                            if (record.Age <= Math.Abs(ageLimit))
                             {
                                 return true;
                             }
@@ -980,12 +960,12 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     // A value of "-" always fails. Otherwise the first value must equal the
                     // visit's Gender exactly.
                     case "SEX":
-                        if (value.value.ToArray()[0].ToString() == "-")
+                        if (value.value.ToArray()[0] == "-")
                         {
                             return false;
                         }
 
-                        if (record.Gender == value.value.ToArray()[0].ToString())
+                        if (record.Gender == value.value.ToArray()[0])
                         {
                             return true;
                         }
@@ -1017,7 +997,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     // 3 gives false. Both values go through Convert.ToInt32, so non-numeric text
                     // throws.
                     case "DOEDLIM":
-                        if (Convert.ToInt32(record.Duration) > Convert.ToInt32(value.value.ToArray()[0].ToString()))
+                        if (Convert.ToInt32(record.Duration) > Convert.ToInt32(value.value.ToArray()[0]))
                         {
                             return false;
                         }
@@ -1031,7 +1011,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                         // optional "-" between them. For example, "<=3" gives operator "<=" with
                         // 3, and "<-1" gives "<" with 1. Missing digits give 0, and text like "3<"
                         // does not match at all.
-                        Match m = Regex.Match(value.value.ToArray()[0].ToString(), @"^(?<op>\D*?)(-)?(?<num>\d*)$");
+                        Match m = Regex.Match(value.value.ToArray()[0], @"^(?<op>\D*?)(-)?(?<num>\d*)$");
                         if (m.Success)
                         {
                             int num = 0;
@@ -1063,8 +1043,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     // Only the first value in enumeration order is compared, so INDM, PT and KT
                     // conditions expect a single value to compare against.
                     case "INDM":
-                        string[] arr = value.value.ToArray();
-                        if (record.AdmissionStatus == arr[0].ToString())
+                        if (record.AdmissionStatus == value.value.ToArray()[0])
                         {
                             return true;
                         }
@@ -1074,16 +1053,14 @@ namespace DORDENEX.Casemix360.DRGGrouper
                         }
 
                     case "PT":
-                        string[] arr1 = value.value.ToArray();
-                        if (record.AdmissionType == arr1[0].ToString())
+                        if (record.AdmissionType == value.value.ToArray()[0])
                         {
                             return true;
                         }
 
                         return false;
                     case "KT":
-                        string[] arr2 = value.value.ToArray();
-                        if (record.ContactReason == arr2[0].ToString())
+                        if (record.ContactReason == value.value.ToArray()[0])
                         {
                             return true;
                         }
@@ -1262,16 +1239,13 @@ namespace DORDENEX.Casemix360.DRGGrouper
         /// <returns> returns if condition passed or failed </returns>
         public static bool ContainsOR(HashSet<string> source, string[] target)
         {
-            bool containSOR = false;
-
             // Check if there that both strings are not null
             if (source == null || target == null)
             {
                 return false;
             }
 
-            // Returns true on the first target code found in the source set. Otherwise containSOR
-            // stays false.
+            // Returns true on the first target code found in the source set, otherwise false.
             for (int i = 0; i < target.Length; i++)
             {
                 if (source.Contains(target[i]))
@@ -1279,7 +1253,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     return true;
                 }
             }
-            return containSOR;
+            return false;
 
 
         }
