@@ -217,15 +217,14 @@ namespace DORDENEX.Casemix360.DRGGrouper
 				// value set, and an empty g makes Substring(0, 1) throw.
 				case "proc":
 				grpObj = node.Attributes["g"].Value;
-				var filled_codes_dict = categories.PROCPROP;
-				var set_values = new HashSet<string>();
-				HashSet<string> hashes = set_values;
-				if (filled_codes_dict.ContainsKey(grpObj.Substring((grpObj.Substring(0, 1) == "-") ? 1 : 0)))
+				var categoryTable = categories.PROCPROP;
+				var categoryValues = new HashSet<string>();
+				if (categoryTable.ContainsKey(grpObj.Substring((grpObj.Substring(0, 1) == "-") ? 1 : 0)))
 				{
-					hashes = filled_codes_dict[(grpObj.Substring(0, 1) == "-") ? grpObj.Substring(1) : grpObj];
+					categoryValues = categoryTable[(grpObj.Substring(0, 1) == "-") ? grpObj.Substring(1) : grpObj];
 				}
 				decObj.code =grpObj;
-				decObj.value = hashes;
+				decObj.value = categoryValues;
 				decDictObj.Add("PROCPROP", decObj);
 				return decDictObj;
 
@@ -234,71 +233,66 @@ namespace DORDENEX.Casemix360.DRGGrouper
 				// set object.
 				case "sp":
 				grpObj = node.Attributes["g"].Value;
-				filled_codes_dict = categories.TILL;
-				set_values = new HashSet<string>();
-				hashes = set_values;
-				if (filled_codes_dict.ContainsKey(grpObj.Substring((grpObj.Substring(0, 1) == "-") ? 1 : 0)))
+				categoryTable = categories.TILL;
+				categoryValues = new HashSet<string>();
+				if (categoryTable.ContainsKey(grpObj.Substring((grpObj.Substring(0, 1) == "-") ? 1 : 0)))
 				{
-					hashes = filled_codes_dict[(grpObj.Substring(0, 1) == "-") ? grpObj.Substring(1) : grpObj];
+					categoryValues = categoryTable[(grpObj.Substring(0, 1) == "-") ? grpObj.Substring(1) : grpObj];
 				}
 				decObj.code =grpObj;
-				decObj.value = hashes;
+				decObj.value = categoryValues;
 				decDictObj.Add("TILL", decObj);
 				return decDictObj;
 
 				case "dp":
 				grpObj = node.Attributes["g"].Value;
-				filled_codes_dict = categories.DGPROP;
-				set_values = new HashSet<string>();
-				hashes = set_values;
-				if (filled_codes_dict.ContainsKey(grpObj.Substring((grpObj.Substring(0, 1) == "-") ? 1 : 0)))
+				categoryTable = categories.DGPROP;
+				categoryValues = new HashSet<string>();
+				if (categoryTable.ContainsKey(grpObj.Substring((grpObj.Substring(0, 1) == "-") ? 1 : 0)))
 				{
-					hashes = filled_codes_dict[(grpObj.Substring(0, 1) == "-") ? grpObj.Substring(1) : grpObj];
+					categoryValues = categoryTable[(grpObj.Substring(0, 1) == "-") ? grpObj.Substring(1) : grpObj];
 				}
 				decObj.code =grpObj;
-				decObj.value = hashes;
+				decObj.value = categoryValues;
 				decDictObj.Add("DGPROP", decObj);
 				return decDictObj;
 
 				case "cp":
 				grpObj = node.Attributes["g"].Value;
-				filled_codes_dict = categories.DGAlt;
-				set_values = new HashSet<string>();
-				hashes = set_values;
-				if (filled_codes_dict.ContainsKey(grpObj.Substring((grpObj.Substring(0, 1) == "-") ? 1 : 0)))
+				categoryTable = categories.DGAlt;
+				categoryValues = new HashSet<string>();
+				if (categoryTable.ContainsKey(grpObj.Substring((grpObj.Substring(0, 1) == "-") ? 1 : 0)))
 				{
-					hashes = filled_codes_dict[(grpObj.Substring(0, 1) == "-") ? grpObj.Substring(1) : grpObj];
+					categoryValues = categoryTable[(grpObj.Substring(0, 1) == "-") ? grpObj.Substring(1) : grpObj];
 				}
 				decObj.code =grpObj;
-				decObj.value = hashes;
+				decObj.value = categoryValues;
 				decDictObj.Add("DGALT", decObj);
 				return decDictObj;
 
 				case "pd":
 				grpObj = node.Attributes["g"].Value;
-				filled_codes_dict = categories.PDGPROP;
-				set_values = new HashSet<string>();
-				hashes = set_values;
-				if (filled_codes_dict.ContainsKey(grpObj.Substring((grpObj.Substring(0, 1) == "-") ? 1 : 0)))
+				categoryTable = categories.PDGPROP;
+				categoryValues = new HashSet<string>();
+				if (categoryTable.ContainsKey(grpObj.Substring((grpObj.Substring(0, 1) == "-") ? 1 : 0)))
 				{
-					hashes = filled_codes_dict[(grpObj.Substring(0, 1) == "-") ? grpObj.Substring(1) : grpObj];
+					categoryValues = categoryTable[(grpObj.Substring(0, 1) == "-") ? grpObj.Substring(1) : grpObj];
 				}
 				decObj.code =grpObj;
-				decObj.value = hashes;
+				decObj.value = categoryValues;
 				decDictObj.Add("PDGPROP", decObj);
 				return decDictObj;
 
 				case "dcat":
 				grpObj = node.Attributes["g"].Value;
-				filled_codes_dict = categories.DGCat;
-				set_values = new HashSet<string>();
-				hashes = set_values;
-				if (filled_codes_dict.ContainsKey(grpObj.Substring((grpObj.Substring(0, 1) == "-") ? 1 : 0)))
+				categoryTable = categories.DGCat;
+				categoryValues = new HashSet<string>();
+				if (categoryTable.ContainsKey(grpObj.Substring((grpObj.Substring(0, 1) == "-") ? 1 : 0)))
 				{
-					hashes = filled_codes_dict[(grpObj.Substring(0, 1) == "-") ? grpObj.Substring(1) : grpObj];
+					categoryValues = categoryTable[(grpObj.Substring(0, 1) == "-") ? grpObj.Substring(1) : grpObj];
 				}
 				decObj.code =grpObj;
-				decObj.value = hashes;
+				decObj.value = categoryValues;
 				decDictObj.Add("DGCAT", decObj);
 				return decDictObj;
 
@@ -376,7 +370,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
 				if (matchCnt == countAllowed)
 				{
 					selectedItem.Add(replaceValue);
-					AllProc = selectedItem.Select(x => x.ToString()).ToList();
+					AllProc = selectedItem;
 				}
 				else if (matchCnt > countAllowed)
 				{
@@ -388,7 +382,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
 					}
 					selectedItem.Add(replaceValue);
 					selectedItem.AddRange(tempList);
-					AllProc = selectedItem.Select(x => x.ToString()).ToList();
+					AllProc = selectedItem;
 				}
 			}
 			// The result is stored as a set, so duplicate codes and their order are dropped.
@@ -474,7 +468,6 @@ namespace DORDENEX.Casemix360.DRGGrouper
 						foreach (Counter counterElementItem in countingCode.Elements)
 						{
 							string countAsKey = counterElementItem.CountOperator.Key;
-							string countAsValue = counterElementItem.CountOperator.Value;
 							List<string> counterElements = counterElementItem.CounterElements;
 							if (countAsKey == "count_as_tproc")
 							{
@@ -522,7 +515,6 @@ namespace DORDENEX.Casemix360.DRGGrouper
 						foreach (Counter counterElementItem in countingCode.Elements)
 						{
 							string countAsKey = counterElementItem.CountOperator.Key;
-							string countAsValue = counterElementItem.CountOperator.Value;
 							List<string> counterElements = counterElementItem.CounterElements;
 							if (countAsKey == "count_as_reference")
 							{
@@ -592,7 +584,6 @@ namespace DORDENEX.Casemix360.DRGGrouper
 						foreach (Counter counterElementItem in countingCode.Elements)
 						{
 							string countAsKey = counterElementItem.CountOperator.Key;
-							string countAsValue = counterElementItem.CountOperator.Value;
 							List<string> counterElements = counterElementItem.CounterElements;
 							for (int j = 0; j < counterElements.Count; j++)
 							{
@@ -621,7 +612,6 @@ namespace DORDENEX.Casemix360.DRGGrouper
 					}
 					// The record receives the shared pass set itself after each code, so it always
 					// holds every key that has passed so far.
-					var temp = stamObj.CountingCodeVarVals;
 					stamObj.CountingCodeVarVals = countingCodePass;
 				}
 				else
@@ -650,12 +640,10 @@ namespace DORDENEX.Casemix360.DRGGrouper
 						int indexfind = rplDiags.FindIndex(rpl => rpl.adiag == record.ADiag);
 						if (indexfind >= 0)
 						{
-							var tdiagLists = record.TDiag.ToList();
 							// OrderBy uses the default string comparer, so for TDiag codes B2 and
 							// A1 the rule for A1 is tried first, regardless of their order in the
 							// record.
-							var orderedTillList = tdiagLists.OrderBy(x => x).ToList();
-							var count = orderedTillList.Count;
+							var orderedTillList = record.TDiag.OrderBy(x => x).ToList();
 							for (int i = 0; i < orderedTillList.Count; i++)
 							{
 								ReplaceDiag rplDiagElem = rplDiags.FirstOrDefault(rpl => rpl.adiag == record.ADiag && rpl.tdiag == orderedTillList[i]);
@@ -671,7 +659,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
 			}
 			catch (Exception ex)
 			{
-				log.Error("Error in procReplaceDiag: " + CommonUtility.Base64Encode(record.Recordid.ToString()) + "-" + string.Join(",", record.ADiag) + "-" + string.Join(",", record.TDiag) + ":", ex);
+				log.Error("Error in procReplaceDiag: " + CommonUtility.Base64Encode(record.Recordid.ToString()) + "-" + record.ADiag + "-" + string.Join(",", record.TDiag) + ":", ex);
 			}
 		}
 	}
