@@ -496,7 +496,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
 
                     if (i == 0)
                     {
-                        opKey = ((JProperty)prop.Value[i].First).Name.ToString();
+                        opKey = ((JProperty)prop.Value[i].First).Name;
                         opValue = ((JProperty)prop.Value[i].First).Value.ToString();
                         cc.Operator = new Operators { Key = opKey, Value = opValue };
 
@@ -517,20 +517,20 @@ namespace DORDENEX.Casemix360.DRGGrouper
                                 }
                                 else
                                 {
-                                    var range = (string)item[0].ToString().Replace("[", "").Replace("]", "").Trim();
+                                    var range = item[0].ToString().Replace("[", "").Replace("]", "").Trim();
 
                                     if (range.Contains('-'))
                                     {
-                                        string[] values = ((string)range).Split('-');
+                                        string[] values = range.Split('-');
                                         cc.RangeElements.Add(new MultiValueRangeElement(values[0].Trim(), values[1].Trim()));
                                     }
                                     else if (range.Contains(','))
                                     {
-                                        cc.RangeElements.Add(new ArrayRangeElement(((string)range).Split(',')));
+                                        cc.RangeElements.Add(new ArrayRangeElement(range.Split(',')));
                                     }
                                     else
                                     {
-                                        cc.RangeElements.Add(new SingleValueRangeElement((string)range));
+                                        cc.RangeElements.Add(new SingleValueRangeElement(range));
                                     }
                                 }
                             }
@@ -542,7 +542,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                     }
                     else
                     {
-                        opKey = ((JProperty)prop.Value[i].First).Name.ToString();
+                        opKey = ((JProperty)prop.Value[i].First).Name;
                         opValue = ((JProperty)prop.Value[i].First).Value.ToString();
 
                         Counter counter = new Counter();

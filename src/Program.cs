@@ -191,8 +191,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 XmlDocument xmlDiagram = new XmlDocument();
                 // The one loaded diagram document feeds both the diagram map parse and the
                 // decision tree parse below.
-                string str = Utility.GetPathFromAssembly("diagram.xml");
-                xmlDiagram.Load(str);
+                xmlDiagram.Load(Utility.GetPathFromAssembly("diagram.xml"));
 
                 // Parse Diagram.xml to get RowNo, YesPath and StandardRateName
                 Dictionary<string, DiagramMap> diagramMap = Parser.extractDiagram(xmlDiagram);

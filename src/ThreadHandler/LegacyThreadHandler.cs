@@ -35,15 +35,13 @@ namespace DORDENEX.Casemix360.DRGGrouper.ThreadHandler
             {
                 // Up to ProcessorCount records are grouped at once, so lines reach the queues in
                 // completion order, not input order.
-                return Parallel.ForEach(stamData, new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount }, res =>
+                return Parallel.ForEach(stamData, new ParallelOptions { MaxDegreeOfParallelism = Environment.ProcessorCount }, stam =>
                 {
                     // A failing record is only logged and the loop goes on with the others; any
                     // lines it already queued stay in the queues.
                     try
                     {
-                        long recordId = res.Recordid;
-
-                        Grouper.SetStamData(res, codes, logic, WriteToOutputQueue, WriteToOutputCalcDiagQueue, WriteToOutputCalcProcQueue);
+                        Grouper.SetStamData(stam, codes, logic, WriteToOutputQueue, WriteToOutputCalcDiagQueue, WriteToOutputCalcProcQueue);
                     }
                     catch (Exception ex)
                     {
