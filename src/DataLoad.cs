@@ -701,7 +701,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
             // CCParentCodes goes in as an empty dictionary. Nulling the locals afterwards only
             // clears these variables; the Codes object keeps its own references to the same
             // dictionaries.
-            Codes cdz = new Codes { DGAlt = DgAlt, DGCat = DgCat, DGPROP = DgPROP, OR = OR, PDGPROP = PDgProp, PROCPROP = ProcProp, TILL = TILL, ICD = ICD, CCList = CountingCodesList, CCParentCodes = CCParentCodes, Varval = varval, ProcPropReversed = ProcPropReversed, ReplaceDiags = replaceDiags, ReplaceDiagsParent = adiagList };
+            Codes codes = new Codes { DGAlt = DgAlt, DGCat = DgCat, DGPROP = DgPROP, OR = OR, PDGPROP = PDgProp, PROCPROP = ProcProp, TILL = TILL, ICD = ICD, CCList = CountingCodesList, CCParentCodes = CCParentCodes, Varval = varval, ProcPropReversed = ProcPropReversed, ReplaceDiags = replaceDiags, ReplaceDiagsParent = adiagList };
             DgAlt = null;
             DgCat = null;
             DgPROP = null;
@@ -711,7 +711,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
             TILL = null;
             CountingCodesList = null;
             ICD = null;
-            return cdz;
+            return codes;
         }
 
         #endregion

@@ -35,8 +35,8 @@ namespace DORDENEX.Casemix360.DRGGrouper
     /// 
     class Grouper
     {
-        //  Read Write Lock to save the output
-        private static ReaderWriterLockSlim _readWriteLock = new ReaderWriterLockSlim();
+        // Write lock for the error log file
+        private static ReaderWriterLockSlim _errorLogWriteLock = new ReaderWriterLockSlim();
         /// <summary>
         /// Kept apart from the error-log lock so that trace appends and error-log appends never
         /// wait on each other. Only write locks are ever taken on either lock, so both act as plain
@@ -290,17 +290,10 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 concatDiag.AddRange(item);
             }
             //B diag of stam must include the extra Ddiag
-            List<string> banddiag1 = stm.BDiag;
-            List<string> banddiag2 = new List<string>();
-            foreach (string item in concatDiag)
-            {
-                banddiag2.Add(item);
-            }
-
             // Concat is lazy and is turned into a list only at the end of this method, after the
             // sibling loop. The siblings inside the loop therefore still read the main visit's
             // original BDiag, not the merged one. A null BDiag leaves only the sibling codes.
-            IEnumerable<string> stmB = banddiag1 != null ? banddiag1.Concat(banddiag2) : banddiag2;
+            IEnumerable<string> stmB = stm.BDiag != null ? stm.BDiag.Concat(concatDiag) : concatDiag;
 
             List<string> concatProc = new List<string>();
             List<string> trtProc = new List<string>();
@@ -323,16 +316,16 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 // visit receives their diagnoses plus the main visit's. Otherwise, for a lone
                 // sibling or siblings that all share its Recordid, only the main visit's diagnoses
                 // are added.
-                var frequency = stm.Siblings.Where(q => q.Recordid != stm.Siblings[i].Recordid);
-                if (frequency.Count() > 0)
+                var otherVisits = stm.Siblings.Where(q => q.Recordid != stm.Siblings[i].Recordid);
+                if (otherVisits.Count() > 0)
                 {
                     List<string> eachvisitCode = new List<string>();
-                    foreach (var item1 in frequency)
+                    foreach (var otherVisit in otherVisits)
                     {
                         // Diagnoses of type "T" are left out. A sibling with no other diagnoses
                         // still contributes one empty-string entry, so it remains represented in
                         // the list.
-                        var values = item1.Diag.Where(dia => dia.Type != "T").Select(q => q.Code);
+                        var values = otherVisit.Diag.Where(dia => dia.Type != "T").Select(q => q.Code);
                         eachvisitCode.AddRange(values);
                         if (values.Count() == 0)
                             eachvisitCode.Add("");
@@ -366,10 +359,10 @@ namespace DORDENEX.Casemix360.DRGGrouper
                 else
                 {
                     //Adding all diag of main to the bachelor visits
-                    var codes1 = stm.Diag.Where(xx => xx.Type != "T").Select(y => y.Code);
+                    var mainDiagCodes = stm.Diag.Where(xx => xx.Type != "T").Select(y => y.Code);
                     // Concat builds a new list, so adding the main visit's non-"T" diagnosis codes
                     // does not touch the list the sibling had before.
-                    stm.Siblings[i].BDiag = stm.Siblings[i].BDiag.Concat(codes1).ToList();
+                    stm.Siblings[i].BDiag = stm.Siblings[i].BDiag.Concat(mainDiagCodes).ToList();
                     // When the main visit has no principal diagnosis, an empty-string entry is
                     // added, matching the placeholder used for empty visits in the other branch.
                     if (stm.ADiag == "")
@@ -1324,7 +1317,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
         {
             // Appends the error text under its own lock. The caller's file name has no directory,
             // so it resolves against the current working directory.
-            _readWriteLock.EnterWriteLock();
+            _errorLogWriteLock.EnterWriteLock();
             try
             {
                 using (StreamWriter file = new StreamWriter(path, true))
@@ -1337,7 +1330,7 @@ namespace DORDENEX.Casemix360.DRGGrouper
             finally
             {
                 // Release lock
-                _readWriteLock.ExitWriteLock();
+                _errorLogWriteLock.ExitWriteLock();
             }
 
         }
