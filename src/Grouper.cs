@@ -590,9 +590,9 @@ namespace DORDENEX.Casemix360.DRGGrouper
         public static DiagramMap StepThroughRules(Dictionary<string, DecisionNode> rules, DecisionNode logic, Stam record, Codes codes)
         {
            
-            // drg starts as the start node's yes-leaf. A walk that throws returns no DRG: the
+            // drg is set at the leaf that ends the walk. A walk that throws returns no DRG: the
             // exception is logged and passed on to the caller.
-            DiagramMap drg = logic.Leafnode;
+            DiagramMap drg;
             // In trace mode the walk is repeated while a path string is built, and that path is
             // appended to the trace file even if the walk fails part way.
             if (Utility.TraceMethod)

@@ -509,7 +509,6 @@ namespace DORDENEX.Casemix360.DRGGrouper
 					// count_as_reference and unknown keys keep the previous element's array. The
 					// code passes when the count equals operatorValue after some element.
 					case "count_at_least_different":
-						string adiag = stamObj.ADiag;
 						ccMatchCount = 0;
 						procArray = stamObj.PProc.ToArray();
 						foreach (Counter counterElementItem in countingCode.Elements)
@@ -613,10 +612,6 @@ namespace DORDENEX.Casemix360.DRGGrouper
 					// The record receives the shared pass set itself after each code, so it always
 					// holds every key that has passed so far.
 					stamObj.CountingCodeVarVals = countingCodePass;
-				}
-				else
-				{
-					continue;
 				}
 			}
 		}
